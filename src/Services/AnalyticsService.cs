@@ -3,6 +3,7 @@ using Assets.Core.Analytics.Unity.Data;
 using Assets.Core.Configuration.Services;
 using Assets.Core.Configuration.Unity.Data;
 using Assets.Core.Logging.Services;
+using Assets.Core.Logging.Unity.Services;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -20,7 +21,7 @@ namespace Assets.Core.Analytics.Unity.Services
     /// <inheritdoc cref="IAnalyticsService" />
     public class AnalyticsService : IAnalyticsService
     {
-        private static readonly ILog _logger;
+        private static readonly ILog _logger = new UnityLog();
         private readonly JsonSerializerSettings _serializerSettings;
         private readonly List<string> _events;
         private readonly StringBuilder _stringBuilder;
@@ -35,6 +36,26 @@ namespace Assets.Core.Analytics.Unity.Services
         private Task _task;
         private DateTime _lastFlush;
         private bool _isFlushing;
+
+        public AnalyticsService(AnalyticsConfigurationMonitor analyticsConfigurationMonitor)
+        {
+            _serializerSettings = new JsonSerializerSettings();
+            _events = new List<string>();
+            _stringBuilder = new StringBuilder();
+            _analyticsConfigurationMonitor = analyticsConfigurationMonitor;
+            _analyticsConfigurationMonitor.Changed += ApplyConfiguration;
+            ApplyConfiguration();
+        }
+
+        private void ApplyConfiguration()
+        {
+            var configuration = _analyticsConfigurationMonitor.CurrentValue;
+            _uri = new Uri(configuration.Uri);
+            _minBatchInterval = configuration.MinBatchInterval;
+            _maxBatchInterval = configuration.MaxBatchInterval;
+            _minBatchSize = configuration.MinBatchSize;
+            _maxBatchSize = configuration.MaxBatchSize;
+        }
 
         /// <inheritdoc />
         public void Start()

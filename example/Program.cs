@@ -1,5 +1,4 @@
-// Example caller: sends each line of standard input as an analytics event to the server at the Uri
-// given as its argument, and sends what is left when input ends.
+// Example caller: sends each line of standard input as an analytics event to the Uri given as its argument.
 using Assets.Core.Analytics.Common.Data;
 using Assets.Core.Analytics.Unity.Data;
 using Assets.Core.Analytics.Unity.Services;
@@ -9,7 +8,6 @@ using System;
 var configuration = new AnalyticsConfiguration
 {
     Uri = args[0],
-    MinBatchInterval = TimeSpan.FromSeconds(10),
     MaxBatchInterval = TimeSpan.FromSeconds(10),
     MinBatchSize = 1,
     MaxBatchSize = 50,
@@ -31,9 +29,7 @@ internal class ConfigurationMonitor : IConfigurationMonitor<AnalyticsConfigurati
 
     public AnalyticsConfiguration CurrentValue { get; }
 
-    /// <summary>
-    /// This configuration never changes.
-    /// </summary>
+    // This configuration never changes.
     public event Action Changed { add { } remove { } }
 }
 

@@ -8,14 +8,7 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequest
     {
-        public enum Result
-        {
-            InProgress,
-            Success,
-            ConnectionError,
-            ProtocolError,
-            DataProcessingError,
-        }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
         private static readonly HttpClient _httpClient = new HttpClient();
         private readonly Uri _uri;

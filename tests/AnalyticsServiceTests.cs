@@ -28,14 +28,10 @@ namespace Assets.Core.Analytics.Unity.Tests
         [Fact]
         public async Task FlushAsyncPostsCapturedEventsAsOneBodyAndRecordsTheFlush()
         {
-            var service = new AnalyticsService(new Monitor(Configuration(_uri)));
-            service.Capture(new Event { Name = "a" });
-            service.Capture(new Event { Name = "b" });
+            var service = Service(Configuration(_uri));
+            Capture(service, "a", "b");
             ConfigurationUnityData.Instance.AnalyticsLastFlush = null;
-
-            var flush = service.FlushAsync();
-            Assert.Equal("/ {\"Events\":[{\"Name\":\"a\"},{\"Name\":\"b\"}]}", await Answer());
-            await flush;
+            Assert.Equal("/ {\"Events\":[{\"Name\":\"a\"},{\"Name\":\"b\"}]}", await Flush(service));
             Assert.NotNull(ConfigurationUnityData.Instance.AnalyticsLastFlush);
         }
 
@@ -44,12 +40,12 @@ namespace Assets.Core.Analytics.Unity.Tests
         {
             var configuration = Configuration(_uri);
             configuration.MaxBatchInterval = TimeSpan.FromMilliseconds(200);
-            var service = new AnalyticsService(new Monitor(configuration));
+            var service = Service(configuration);
             service.Start();
-            service.Capture(new Event { Name = "a" });
+            Capture(service, "a");
             Assert.Equal("/ {\"Events\":[{\"Name\":\"a\"}]}", await Answer());
 
-            service.Capture(new Event { Name = "b" });
+            Capture(service, "b");
             var stop = service.Stop();
             Assert.Equal("/ {\"Events\":[{\"Name\":\"b\"}]}", await Answer());
             await stop;
@@ -60,20 +56,15 @@ namespace Assets.Core.Analytics.Unity.Tests
         {
             var log = new StringWriter();
             Console.SetError(log);
-            var service = new AnalyticsService(new Monitor(Configuration(_uri)));
-            service.Capture(new Event { Name = "a" });
-            var flush = service.FlushAsync();
-            await Answer(HttpStatusCode.InternalServerError);
-            await flush;
+            var service = Service(Configuration(_uri));
+            Capture(service, "a");
+            await Flush(service, HttpStatusCode.InternalServerError);
             Assert.Contains("Got Success status code \"500\"", log.ToString());
+            Capture(service, "b");
+            Assert.Equal("/ {\"Events\":[{\"Name\":\"b\"}]}", await Flush(service));
 
-            service.Capture(new Event { Name = "b" });
-            flush = service.FlushAsync();
-            Assert.Equal("/ {\"Events\":[{\"Name\":\"b\"}]}", await Answer());
-            await flush;
-
-            var offline = new AnalyticsService(new Monitor(Configuration($"http://localhost:{FreePort()}/")));
-            offline.Capture(new Event { Name = "c" });
+            var offline = Service(Configuration($"http://localhost:{FreePort()}/"));
+            Capture(offline, "c");
             await offline.FlushAsync();
             Assert.Contains("Got ConnectionError error", log.ToString());
         }
@@ -84,23 +75,51 @@ namespace Assets.Core.Analytics.Unity.Tests
             var monitor = new Monitor(Configuration(_uri + "old"));
             var service = new AnalyticsService(monitor);
             monitor.Change(Configuration(_uri + "new"));
-            service.Capture(new Event { Name = "a" });
-
-            var flush = service.FlushAsync();
-            Assert.StartsWith("/new ", await Answer());
-            await flush;
+            Capture(service, "a");
+            Assert.StartsWith("/new ", await Flush(service));
         }
 
         [Fact]
         public async Task NullAnalyticsServiceSendsNothing()
         {
             var service = new NullAnalyticsService();
-            service.Start();
-            service.Capture(new Event { Name = "a" });
+            Capture(service, "a");
             await service.FlushAsync();
-            await service.Stop();
             var request = _listener.GetContextAsync();
-            Assert.False(await Task.WhenAny(request, Task.Delay(300)) == request);
+            Assert.NotSame(request, await Task.WhenAny(request, Task.Delay(300)));
+        }
+
+        [Fact]
+        public async Task FewerThanMinBatchSizeEventsWaitForMinBatchInterval()
+        {
+            var configuration = Configuration(_uri);
+            configuration.MinBatchSize = 2;
+            configuration.MinBatchInterval = TimeSpan.MaxValue;
+            var service = Service(configuration);
+            Capture(service, "a");
+            Assert.True(service.FlushAsync().IsCompleted);
+            Capture(service, "b");
+            Assert.Equal("/ {\"Events\":[{\"Name\":\"a\"},{\"Name\":\"b\"}]}", await Flush(service));
+        }
+
+        [Fact]
+        public async Task BatchIsCutAtMaxBatchSizeAsStrictJson()
+        {
+            var configuration = Configuration(_uri);
+            configuration.MaxBatchSize = 2;
+            var service = Service(configuration);
+            Capture(service, "a", "b", "c");
+            Assert.Equal("/ {\"Events\":[{\"Name\":\"a\"},{\"Name\":\"b\"}]}", await Flush(service));
+            Assert.Equal("/ {\"Events\":[{\"Name\":\"c\"}]}", await Flush(service));
+        }
+
+        [Fact]
+        public async Task BatchIsCutBeforeTheEventThatPassesFiftyThousandCharacters()
+        {
+            var service = Service(Configuration(_uri));
+            Capture(service, new string('a', 30000), new string('b', 30000));
+            Assert.EndsWith("aa\"}]}", await Flush(service));
+            Assert.EndsWith("bb\"}]}", await Flush(service));
         }
 
         private static AnalyticsConfiguration Configuration(string uri) => new AnalyticsConfiguration
@@ -111,6 +130,16 @@ namespace Assets.Core.Analytics.Unity.Tests
             MaxBatchSize = 50,
         };
 
+        private static AnalyticsService Service(AnalyticsConfiguration configuration) => new AnalyticsService(new Monitor(configuration));
+
+        private static void Capture(IAnalyticsService service, params string[] names)
+        {
+            foreach (var name in names)
+            {
+                service.Capture(new Event { Name = name });
+            }
+        }
+
         private static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -118,6 +147,14 @@ namespace Assets.Core.Analytics.Unity.Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        private async Task<string> Flush(AnalyticsService service, HttpStatusCode statusCode = HttpStatusCode.OK)
+        {
+            var flush = service.FlushAsync();
+            var request = await Answer(statusCode);
+            await flush;
+            return request;
         }
 
         /// <summary>

@@ -144,7 +144,7 @@ namespace Assets.Core.Analytics.Unity.Services
 
                 ++batchCount;
 
-                if (_events.Count > 0)
+                if (_events.Count > 0 && batchCount < _maxBatchSize)
                 {
                     _stringBuilder.Append(',');
                 }

@@ -40,14 +40,16 @@ namespace Assets.Core.Analytics.Unity.Tests
         {
             var configuration = Configuration(_uri);
             configuration.MaxBatchInterval = TimeSpan.FromMilliseconds(200);
+            configuration.MinBatchSize = 2;
+            configuration.MinBatchInterval = TimeSpan.FromHours(1);
             var service = Service(configuration);
             service.Start();
-            Capture(service, "a");
-            Assert.Equal("/ {\"Events\":[{\"Name\":\"a\"}]}", await Answer());
+            Capture(service, "a", "b");
+            Assert.Equal("/ {\"Events\":[{\"Name\":\"a\"},{\"Name\":\"b\"}]}", await Answer());
 
-            Capture(service, "b");
+            Capture(service, "c");
             var stop = service.Stop();
-            Assert.Equal("/ {\"Events\":[{\"Name\":\"b\"}]}", await Answer());
+            Assert.Equal("/ {\"Events\":[{\"Name\":\"c\"}]}", await Answer());
             await stop;
         }
 
@@ -61,7 +63,7 @@ namespace Assets.Core.Analytics.Unity.Tests
             await Flush(service, HttpStatusCode.InternalServerError);
             Assert.Contains("Got Success status code \"500\"", log.ToString());
             Capture(service, "b");
-            Assert.Equal("/ {\"Events\":[{\"Name\":\"b\"}]}", await Flush(service));
+            Assert.Equal("/ {\"Events\":[{\"Name\":\"a\"},{\"Name\":\"b\"}]}", await Flush(service));
 
             var offline = Service(Configuration($"http://localhost:{FreePort()}/"));
             Capture(offline, "c");

@@ -93,6 +93,7 @@ namespace Assets.Core.Analytics.Unity.Services
             {
             }
 
+            _lastFlush = default;
             await FlushAsync();
         }
 
@@ -127,24 +128,22 @@ namespace Assets.Core.Analytics.Unity.Services
             _stringBuilder.Append(prefix);
             var batchCount = 0;
 
-            while (_events.Count > 0 && batchCount < _maxBatchSize)
+            while (batchCount < _events.Count && batchCount < _maxBatchSize)
             {
                 var length = _stringBuilder.Length;
-                var @event = _events[0];
+                var @event = _events[batchCount];
                 _stringBuilder.Append(@event);
-                _events.RemoveAt(0);
                 var temp = $"{_stringBuilder}{suffix}";
 
                 if (temp.Length > 50000 && batchCount > 0)
                 {
                     _stringBuilder.Length = length - 1;
-                    _events.Insert(0, @event);
                     break;
                 }
 
                 ++batchCount;
 
-                if (_events.Count > 0 && batchCount < _maxBatchSize)
+                if (batchCount < _events.Count && batchCount < _maxBatchSize)
                 {
                     _stringBuilder.Append(',');
                 }
@@ -177,6 +176,7 @@ namespace Assets.Core.Analytics.Unity.Services
                 {
                     case UnityWebRequest.Result.Success when request is { responseCode: >= 200 and <= 299 }:
                     {
+                        _events.RemoveRange(0, batchCount);
                         _logger.Info("Flushed analytics events.");
                         break;
                     }

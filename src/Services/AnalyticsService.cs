@@ -131,11 +131,9 @@ namespace Assets.Core.Analytics.Unity.Services
             while (batchCount < _events.Count && batchCount < _maxBatchSize)
             {
                 var length = _stringBuilder.Length;
-                var @event = _events[batchCount];
-                _stringBuilder.Append(@event);
-                var temp = $"{_stringBuilder}{suffix}";
+                _stringBuilder.Append(_events[batchCount]);
 
-                if (temp.Length > 50000 && batchCount > 0)
+                if ($"{_stringBuilder}{suffix}".Length > 50000 && batchCount > 0)
                 {
                     _stringBuilder.Length = length - 1;
                     break;
